@@ -11,9 +11,9 @@ namespace Dorvibex.Jim2.Bootstrap
     class Program
     {
         #region
-        static void Main(string[] args)
+        static int Main(string[] args)
         {
-            HpnService.ServiceMain(typeof(ClientService), args);
+            return HpnService.ServiceMain(typeof(ClientService), args);
         }
         #endregion
     }
@@ -99,7 +99,7 @@ namespace Dorvibex.Jim2.Bootstrap
             return 123;
         }
 
-        public bool StartNewFile(int iToken, string sName, DateTime dtCreated)
+        public bool StartNewFile(int iToken, string sName, DateTime dtModified)
         {
             string sFileName = Path.Combine(m_sNewVersionDir, sName);
             if (false == pv_IsInsideDirectory(m_sNewVersionDir, sFileName))
@@ -110,9 +110,9 @@ namespace Dorvibex.Jim2.Bootstrap
             bool bSendFile = true;
             if (File.Exists(m_sCurFileName))
             {
-                // file exists, make sure creation dates match
-                DateTime dt = File.GetCreationTimeUtc(m_sCurFileName);
-                if (dtCreated == dt)
+                // file exists, make sure modified dates match
+                DateTime dt = File.GetLastWriteTimeUtc(m_sCurFileName);
+                if (dtModified == dt)
                 {
                     bSendFile = false;
                 }
@@ -311,6 +311,7 @@ namespace Dorvibex.Jim2.Bootstrap
         protected override void OnStart(string[] args)
         {
             base.OnStart(args);
+            LocalClientVersionMgr.Cleanup(ms_sBaseDirectory, null);
             // create service host and add our service
             m_Servicehost = new ServiceHost(new LocalClientVersionMgr(ms_sBaseDirectory), 
                 new Uri("net.pipe://localhost/DorvibexBusiness/Jim2LocalService"));
@@ -335,10 +336,10 @@ namespace Dorvibex.Jim2.Bootstrap
 
         protected override void OnStop()
         {
-            base.OnStop();
-
             // Shut down the host
             m_Servicehost.Close();
+
+            base.OnStop();
         }
         #endregion
 
