@@ -78,12 +78,12 @@ namespace Dorvibex.Jim2.Bootstrap.Tests
         {
             LocalClientVersionMgr mgr = new LocalClientVersionMgr(m_sBase);
             int iToken = mgr.NewVersion(42);
-            mgr.StartNewFile(iToken, "a.dll", ms_dtModified);
-            mgr.WriteFile(iToken, new byte[] { 1 }, 1);
-            mgr.CloseFile(iToken, ms_dtModified);
-            mgr.StartNewFile(iToken, "b.dll", ms_dtModified);
-            mgr.WriteFile(iToken, new byte[] { 1 }, 1);
-            mgr.CloseFile(iToken, ms_dtModified);
+            foreach (string sName in new[] { "a.dll", "b.dll" })
+            {
+                mgr.StartNewFile(iToken, sName, ms_dtModified);
+                mgr.WriteFile(iToken, new byte[] { 1 }, 1);
+                mgr.CloseFile(iToken, ms_dtModified);
+            }
 
             mgr = new LocalClientVersionMgr(m_sBase);
             iToken = mgr.NewVersion(42);
