@@ -238,12 +238,12 @@ namespace Dorvibex
             Console.WriteLine("Press 'q' and enter to quit");
             while (true)
             {
-                if (Console.ReadLine().ToLower() == "q")
+                if (pv_ReadConsoleLine().ToLower() == "q")
                 {
                     Console.WriteLine();
                     Console.WriteLine();
                     Console.WriteLine("press 'y' and enter to confirm exit");
-                    if (Console.ReadLine().ToLower() == "y")
+                    if (pv_ReadConsoleLine().ToLower() == "y")
                     {
                         break;
                     }
@@ -253,12 +253,23 @@ namespace Dorvibex
             }
         }
 
+        static string pv_ReadConsoleLine()
+        {
+            string sLine = Console.ReadLine();
+            if (null == sLine)
+            {
+                // input has ended, so no quit can be confirmed: keep serving
+                Thread.Sleep(Timeout.Infinite);
+            }
+            return sLine;
+        }
+
         RunAction pv_ProcessCommandLine(string[] args)
         {
             RunAction action = RunAction.Run;
             foreach (string sArgument in args)
             {
-                if ('-' == sArgument[0])
+                if (0 < sArgument.Length && '-' == sArgument[0])
                 {
                     string sArg = sArgument.Substring(1);
                     if (sArg.Equals("interactive", StringComparison.InvariantCultureIgnoreCase))

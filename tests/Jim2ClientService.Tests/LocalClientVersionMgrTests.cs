@@ -48,15 +48,17 @@ namespace Dorvibex.Jim2.Bootstrap.Tests
         }
 
         [Fact]
-        public void NameOutsideTheFolderAndSecondNewVersionAreRefused()
+        public void SecondNewVersionAndNameOutsideTheFolderAreRefused()
         {
             LocalClientVersionMgr mgr = new LocalClientVersionMgr(m_sBase);
             int iToken = mgr.NewVersion(42);
-            Exception ex = Assert.Throws<Exception>(() => mgr.StartNewFile(iToken, "../escaped.txt", ms_dtModified));
+            Exception ex = Assert.Throws<Exception>(() => mgr.NewVersion(43));
+            Assert.Equal("New version already in progress", ex.Message);
+            ex = Assert.Throws<Exception>(() => mgr.StartNewFile(iToken, "../escaped.txt", ms_dtModified));
             Assert.Equal("Invalid file name", ex.Message);
             Assert.False(File.Exists(Path.Combine(m_sBase, "escaped.txt")));
-            ex = Assert.Throws<Exception>(() => mgr.NewVersion(43));
-            Assert.Equal("New version already in progress", ex.Message);
+            // the failed step ended that update, so the next one may start
+            Install(mgr, 43, new byte[] { 1 });
         }
 
         [Fact]

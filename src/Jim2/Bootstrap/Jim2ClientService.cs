@@ -101,34 +101,59 @@ namespace Dorvibex.Jim2.Bootstrap
 
         public bool StartNewFile(int iToken, string sName, DateTime dtModified)
         {
-            string sFileName = Path.Combine(m_sNewVersionDir, sName);
-            if (false == pv_IsInsideDirectory(m_sNewVersionDir, sFileName))
+            try
             {
-                throw (new Exception("Invalid file name"));
-            }
-            m_sCurFileName = sFileName;
-            bool bSendFile = true;
-            if (File.Exists(m_sCurFileName))
-            {
-                // file exists, make sure modified dates match
-                DateTime dt = File.GetLastWriteTimeUtc(m_sCurFileName);
-                if (dtModified == dt)
+                string sFileName = Path.Combine(m_sNewVersionDir, sName);
+                if (false == pv_IsInsideDirectory(m_sNewVersionDir, sFileName))
                 {
-                    bSendFile = false;
+                    throw (new Exception("Invalid file name"));
                 }
-            }
-            if (bSendFile)
-            {
-                // send file
-                string sFileDir = Path.GetDirectoryName(m_sCurFileName);
-                if (false == Directory.Exists(sFileDir))
+                if (null != m_CurFileStream)
                 {
-                    Directory.CreateDirectory(sFileDir);
+                    // the previous file was never closed
+                    m_CurFileStream.Dispose();
+                    m_CurFileStream = null;
                 }
-                // if doesn't exist,or is different, create new file
-                m_CurFileStream = File.Create(m_sCurFileName);
+                m_sCurFileName = sFileName;
+                bool bSendFile = true;
+                if (File.Exists(m_sCurFileName))
+                {
+                    // file exists, make sure modified dates match
+                    DateTime dt = File.GetLastWriteTimeUtc(m_sCurFileName);
+                    if (dtModified == dt)
+                    {
+                        bSendFile = false;
+                    }
+                }
+                if (bSendFile)
+                {
+                    // send file
+                    string sFileDir = Path.GetDirectoryName(m_sCurFileName);
+                    if (false == Directory.Exists(sFileDir))
+                    {
+                        Directory.CreateDirectory(sFileDir);
+                    }
+                    // if doesn't exist,or is different, create new file
+                    m_CurFileStream = File.Create(m_sCurFileName);
+                }
+                return (false==bSendFile);
             }
-            return (false==bSendFile);
+            catch
+            {
+                pv_AbandonNewVersion();
+                throw;
+            }
+        }
+
+        private void pv_AbandonNewVersion()
+        {
+            // a failed step ends this update; a later NewVersion resumes it
+            if (null != m_CurFileStream)
+            {
+                m_CurFileStream.Dispose();
+                m_CurFileStream = null;
+            }
+            m_sNewVersionDir = null;
         }
 
         private static bool pv_IsInsideDirectory(string sBaseDir, string sPath)
@@ -140,16 +165,32 @@ namespace Dorvibex.Jim2.Bootstrap
 
         public void WriteFile(int iToken, byte[] abData, int iLen)
         {
-            // write a buffer to the file
-            m_CurFileStream.Write(abData, 0, iLen);
+            try
+            {
+                // write a buffer to the file
+                m_CurFileStream.Write(abData, 0, iLen);
+            }
+            catch
+            {
+                pv_AbandonNewVersion();
+                throw;
+            }
         }
 
         public void CloseFile(int iToken, DateTime LastMod)
         {
-            m_CurFileStream.Close();
-            m_CurFileStream.Dispose();
-            m_CurFileStream = null;
-            File.SetLastWriteTimeUtc(m_sCurFileName, LastMod);
+            try
+            {
+                m_CurFileStream.Close();
+                m_CurFileStream.Dispose();
+                m_CurFileStream = null;
+                File.SetLastWriteTimeUtc(m_sCurFileName, LastMod);
+            }
+            catch
+            {
+                pv_AbandonNewVersion();
+                throw;
+            }
         }
 
         public void VersionDone(int iToken)
@@ -158,29 +199,37 @@ namespace Dorvibex.Jim2.Bootstrap
             // move the temp directory to its final location
             // m_iNewBuild and m_sNewVersionDir
             string sNewBuildDir = Path.Combine(m_BaseInstallDirectory, m_iNewBuild.ToString());
-            //
-            // rename the current version dir. 
-            if (Directory.Exists(sNewBuildDir))
+            try
             {
-                // is there already a directory named "[build]_old"? repeat
-                // up to 5 times, if necessary
-                string sOldMoveDir = sNewBuildDir + "_old";
-                if (Directory.Exists(sOldMoveDir))
+                //
+                // rename the current version dir. 
+                if (Directory.Exists(sNewBuildDir))
                 {
-                    for (int i = 0; i < 5; i++)
+                    // is there already a directory named "[build]_old"? repeat
+                    // with the next number until one is free
+                    string sOldMoveDir = sNewBuildDir + "_old";
+                    if (Directory.Exists(sOldMoveDir))
                     {
-                        string sTempOldMoveDir = sOldMoveDir + i.ToString();
-                        if (!Directory.Exists(sTempOldMoveDir))
+                        for (int i = 0; ; i++)
                         {
-                            sOldMoveDir = sTempOldMoveDir;
-                            break;
+                            string sTempOldMoveDir = sOldMoveDir + i.ToString();
+                            if (!Directory.Exists(sTempOldMoveDir))
+                            {
+                                sOldMoveDir = sTempOldMoveDir;
+                                break;
+                            }
                         }
                     }
-                }
 
-                Directory.Move(sNewBuildDir, sOldMoveDir);
+                    Directory.Move(sNewBuildDir, sOldMoveDir);
+                }
+                Directory.Move(m_sNewVersionDir, sNewBuildDir);
             }
-            Directory.Move(m_sNewVersionDir, sNewBuildDir);
+            catch
+            {
+                pv_AbandonNewVersion();
+                throw;
+            }
             m_sNewVersionDir = null;
         }
 
