@@ -108,12 +108,8 @@ namespace Dorvibex.Jim2.Bootstrap
                 {
                     throw (new Exception("Invalid file name"));
                 }
-                if (null != m_CurFileStream)
-                {
-                    // the previous file was never closed
-                    m_CurFileStream.Dispose();
-                    m_CurFileStream = null;
-                }
+                // the previous file may never have been closed
+                pv_DisposeCurFile();
                 m_sCurFileName = sFileName;
                 bool bSendFile = true;
                 if (File.Exists(m_sCurFileName))
@@ -148,12 +144,17 @@ namespace Dorvibex.Jim2.Bootstrap
         private void pv_AbandonNewVersion()
         {
             // a failed step ends this update; a later NewVersion resumes it
+            pv_DisposeCurFile();
+            m_sNewVersionDir = null;
+        }
+
+        private void pv_DisposeCurFile()
+        {
             if (null != m_CurFileStream)
             {
                 m_CurFileStream.Dispose();
                 m_CurFileStream = null;
             }
-            m_sNewVersionDir = null;
         }
 
         private static bool pv_IsInsideDirectory(string sBaseDir, string sPath)
