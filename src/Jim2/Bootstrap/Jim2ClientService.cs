@@ -239,7 +239,7 @@ namespace Dorvibex.Jim2.Bootstrap
             // nothing to do, just interested in the infrastructure.
         }
 
-        public static void Cleanup(string sBaseInstallDir, int? m_iLastBuildUsed)
+        public static void Cleanup(string sBaseInstallDir, int? iLastBuildUsed)
         {
             if( false == Directory.Exists(sBaseInstallDir))
             {
@@ -260,7 +260,7 @@ namespace Dorvibex.Jim2.Bootstrap
                     if( int.TryParse(Path.GetFileNameWithoutExtension(diInternal.Name), out iout))
                     {
                         // numeric named directory, cleanup if not the last build used
-                        if( false == m_iLastBuildUsed.HasValue || m_iLastBuildUsed.Value != iout)
+                        if( false == iLastBuildUsed.HasValue || iLastBuildUsed.Value != iout)
                         {
                             asDirsToDelete.Add(diInternal.FullName);
                         }
